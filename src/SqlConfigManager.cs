@@ -19,7 +19,7 @@ namespace lorvovel.MobileServer.MySql
         /// The FileSystemWatcher built in the static constructor requires this folder to exist.
         /// </summary>
         private static string datasavepath = AppDomain.CurrentDomain.BaseDirectory + "sqlconfig";
-        private static string sqlconfigfileName = datasavepath + "\\sqlconfig.xml";
+        private static string sqlconfigfileName = Path.Combine(datasavepath, "sqlconfig.xml");
         /// <summary>
         /// Cache shared by GetValue and the watcher; an empty dictionary means nothing has been
         /// loaded yet.
@@ -49,35 +49,43 @@ namespace lorvovel.MobileServer.MySql
             {
                 return;
             }
-            Dictionary<string, string> dic = new Dictionary<string, string>();
-            XmlDocument xDoc = new XmlDocument();
-            // With no resolver, external DTDs and entities named in the file are not fetched.
-            xDoc.XmlResolver = null;
-            xDoc.Load(sqlconfigfileName);
-            XmlNodeList nodelist = xDoc.GetElementsByTagName("add");
-            if (nodelist != null && nodelist.Count > 0)
+            try
             {
-                for (int i = 0; i < nodelist.Count; i++)
+                Dictionary<string, string> dic = new Dictionary<string, string>();
+                XmlDocument xDoc = new XmlDocument();
+                // With no resolver, external DTDs and entities named in the file are not fetched.
+                xDoc.XmlResolver = null;
+                xDoc.Load(sqlconfigfileName);
+                XmlNodeList nodelist = xDoc.GetElementsByTagName("add");
+                if (nodelist != null && nodelist.Count > 0)
                 {
-                    XmlNode tmpnode = nodelist.Item(i);
-                    if (tmpnode.Attributes["key"] != null && tmpnode.Attributes["value"] != null)
+                    for (int i = 0; i < nodelist.Count; i++)
                     {
-                        // Elements missing key or value are skipped, and for duplicate keys the
-                        // later element wins: key k with value 1 and then 2 yields 2.
-                        if (dic.ContainsKey(tmpnode.Attributes["key"].Value))
+                        XmlNode tmpnode = nodelist.Item(i);
+                        if (tmpnode.Attributes["key"] != null && tmpnode.Attributes["value"] != null)
                         {
-                            dic[tmpnode.Attributes["key"].Value] = tmpnode.Attributes["value"].Value;
-                        }
-                        else
-                        {
-                            dic.Add(tmpnode.Attributes["key"].Value, tmpnode.Attributes["value"].Value);
+                            // Elements missing key or value are skipped, and for duplicate keys the
+                            // later element wins: key k with value 1 and then 2 yields 2.
+                            if (dic.ContainsKey(tmpnode.Attributes["key"].Value))
+                            {
+                                dic[tmpnode.Attributes["key"].Value] = tmpnode.Attributes["value"].Value;
+                            }
+                            else
+                            {
+                                dic.Add(tmpnode.Attributes["key"].Value, tmpnode.Attributes["value"].Value);
+                            }
                         }
                     }
+                    // Replaced only when the file has at least one add element, so a file with none
+                    // keeps the previous settings. Swapping the whole reference means readers see
+                    // either the old dictionary or the new one, never a mix.
+                    sqlconfig = dic;
                 }
-                // Replaced only when the file has at least one add element, so a file with none
-                // keeps the previous settings. Swapping the whole reference means readers see
-                // either the old dictionary or the new one, never a mix.
-                sqlconfig = dic;
+            }
+            catch (Exception ex)
+            {
+                // A half-written file fails to load; the cache stays, and a later write reloads.
+                logwriter.Error(ex);
             }
         }
 
