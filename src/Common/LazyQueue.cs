@@ -20,7 +20,6 @@ namespace lorvovel.MobileServer.Common
         private int _batchSize;
         private int _interval;
         private Action<T[]> _action;
-        private Thread _thread;
 
         /// <summary>
         /// Starts the background thread, named after the queue.
@@ -30,10 +29,10 @@ namespace lorvovel.MobileServer.Common
             _batchSize = batchSize;
             _interval = interval;
             _action = action;
-            _thread = new Thread(Run);
-            _thread.IsBackground = true;
-            _thread.Name = name;
-            _thread.Start();
+            Thread thread = new Thread(Run);
+            thread.IsBackground = true;
+            thread.Name = name;
+            thread.Start();
         }
 
         /// <summary>

@@ -27,6 +27,9 @@ namespace lorvovel.MobileServer.Log
         private bool _hasWarnOrError;
         private List<SubLog> _subLogs = new List<SubLog>();
 
+        /// <summary>
+        /// Starts the log of one method run, written at Info level when nothing went wrong.
+        /// </summary>
         public static MethodLog EntryMethod(string message)
         {
             return EntryMethod(message, true);
@@ -40,26 +43,41 @@ namespace lorvovel.MobileServer.Log
             return new MethodLog() { _message = message, _writeInfoLog = writeInfoLog };
         }
 
+        /// <summary>
+        /// Adds a debug entry.
+        /// </summary>
         public void AddDebugSubLog(string message)
         {
             AddSubLog("DEBUG", message, null);
         }
 
+        /// <summary>
+        /// Adds a warning entry for the exception.
+        /// </summary>
         public void AddWarnSubLog(Exception ex)
         {
             AddSubLog("WARN", ex.Message, ex);
         }
 
+        /// <summary>
+        /// Adds an error entry with its message and exception.
+        /// </summary>
         public void AddErrorSubLog(string message, Exception ex)
         {
             AddSubLog("ERROR", message, ex);
         }
 
+        /// <summary>
+        /// Adds an error entry for an exception the method caught.
+        /// </summary>
         public void CatchException(Exception ex)
         {
             AddSubLog("ERROR", ex.Message, ex);
         }
 
+        /// <summary>
+        /// Adds an error entry with its message for an exception the method caught.
+        /// </summary>
         public void CatchException(string message, Exception ex)
         {
             AddSubLog("ERROR", message, ex);
@@ -74,6 +92,9 @@ namespace lorvovel.MobileServer.Log
             _endTime = DateTime.Now;
         }
 
+        /// <summary>
+        /// The whole log as JSON.
+        /// </summary>
         public string ToJSON()
         {
             return JsonSerializer.Serialize(new
@@ -86,6 +107,9 @@ namespace lorvovel.MobileServer.Log
             }, jsonOptions);
         }
 
+        /// <summary>
+        /// Ends the run if it was not ended and writes the log to log4net.
+        /// </summary>
         public void Dispose()
         {
             if (_endTime == null)
