@@ -24,6 +24,17 @@ namespace lorvovel.MobileServer.MySql.Example
             return new MySqlParameter("@name", MySqlDbType.VarChar) { Value = name };
         }
 
+        static void PrintRows(string connString, string label)
+        {
+            using (MySqlDataReader reader = MySqlExecutor.ExecuteReader(connString, CommandType.Text, "SELECT id, name FROM example ORDER BY id"))
+            {
+                while (reader.Read())
+                {
+                    Console.WriteLine(label + ": " + reader.GetInt32(0) + " " + reader.GetString(1));
+                }
+            }
+        }
+
         static void Main(string[] args)
         {
             // The console shows every log entry; the memory appender tells when the queue has logged.
@@ -49,13 +60,7 @@ namespace lorvovel.MobileServer.MySql.Example
                 trans.Rollback();
             }
             Console.WriteLine("ExecuteScalar, rows after the rollback: " + MySqlExecutor.ExecuteScalar(connString, CommandType.Text, "SELECT COUNT(*) FROM example"));
-            using (MySqlDataReader reader = MySqlExecutor.ExecuteReader(connString, CommandType.Text, "SELECT id, name FROM example ORDER BY id"))
-            {
-                while (reader.Read())
-                {
-                    Console.WriteLine("ExecuteReader: " + reader.GetInt32(0) + " " + reader.GetString(1));
-                }
-            }
+            PrintRows(connString, "ExecuteReader");
             DataSet ds = MySqlExecutor.ExecuteDataset(connString, "SELECT name FROM example; SELECT COUNT(*) FROM example");
             Console.WriteLine("ExecuteDataset: " + ds.Tables.Count + " tables, of " + ds.Tables[0].Rows.Count + " and " + ds.Tables[1].Rows.Count + " rows");
             ds = MySqlExecutor.ExecuteDataSet(connString, CommandType.Text, "SELECT name FROM example WHERE name = @name; SELECT MAX(id) FROM example", 30, Name("procedure"));
@@ -71,13 +76,7 @@ namespace lorvovel.MobileServer.MySql.Example
             {
                 Thread.Sleep(100);
             }
-            using (MySqlDataReader reader = MySqlExecutor.ExecuteReader(connString, CommandType.Text, "SELECT id, name FROM example ORDER BY id"))
-            {
-                while (reader.Read())
-                {
-                    Console.WriteLine("after the queue: " + reader.GetInt32(0) + " " + reader.GetString(1));
-                }
-            }
+            PrintRows(connString, "after the queue");
         }
     }
 }

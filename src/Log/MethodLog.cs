@@ -24,7 +24,6 @@ namespace lorvovel.MobileServer.Log
         private DateTime _startTime = DateTime.Now;
         private DateTime? _endTime;
         private Stopwatch _stopwatch = Stopwatch.StartNew();
-        private bool _hasWarnOrError;
         private List<SubLog> _subLogs = new List<SubLog>();
 
         /// <summary>
@@ -116,7 +115,7 @@ namespace lorvovel.MobileServer.Log
             {
                 ExitMethod();
             }
-            if (_hasWarnOrError)
+            if (_subLogs.Exists(subLog => subLog.Level != "DEBUG"))
             {
                 logwriter.Error(ToJSON());
             }
@@ -128,10 +127,6 @@ namespace lorvovel.MobileServer.Log
 
         private void AddSubLog(string level, string message, Exception ex)
         {
-            if (level != "DEBUG")
-            {
-                _hasWarnOrError = true;
-            }
             _subLogs.Add(new SubLog() { Level = level, Message = message, Exception = ex == null ? null : ex.ToString() });
         }
 
