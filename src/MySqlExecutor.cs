@@ -189,19 +189,18 @@ namespace lorvovel.MobileServer.MySql
 
         /// <summary>
         /// Sorts the requests into three per-connection-string groups and runs them in a fixed
-        /// order: all stored procedures, then parameterized text, then plain text joined into one
-        /// script per connection. As a result, requests of different kinds do not run in the order
-        /// they were queued. Requests whose CommandType is neither StoredProcedure nor Text go into
-        /// no group and never run. Each request, or each joined script, has its own try block, so
-        /// one failure is logged and the rest carry on.
+        /// order: all stored procedures, then parameterized text, then plain text. As a result,
+        /// requests of different kinds do not run in the order they were queued. Requests whose
+        /// CommandType is neither StoredProcedure nor Text go into no group and never run. Each
+        /// request has its own try block, so one failure is logged and the rest carry on.
         /// </summary>
         internal static void NonQuerySqlDequeueAction(NonQuerySqlRequest[] nonQuerySqlRequests)
         {
             using (MethodLog mlog = MethodLog.EntryMethod("批量执行命令,数量:" + nonQuerySqlRequests.Length, false))
             {
-                //将相同连接字符串的sql语句拼成一条execute执行命令
+                //将相同连接字符串的sql语句归在一起,逐条执行
                 //将相同连接字符串的带参数的execute执行命令拼在一起
-                Dictionary<string, string> dicSqls = new Dictionary<string, string>();
+                Dictionary<string, List<string>> dicSqls = new Dictionary<string, List<string>>();
                 // Procedures and parameterized text keep one entry per request, so that their
                 // MySqlParameter arrays can be bound as real command parameters.
                 Dictionary<string, List<NonQuerySqlRequest>> dicSps = new Dictionary<string, List<NonQuerySqlRequest>>();
@@ -227,8 +226,8 @@ namespace lorvovel.MobileServer.MySql
                             }
                             else if (nonQuerySqlRequest.CommandType == CommandType.Text)
                             {
-                                // Text with at least one parameter must run on its own; only
-                                // parameterless text is joined into a script.
+                                // Text with at least one parameter keeps its request, so that its
+                                // parameters are bound; parameterless text keeps only its SQL.
                                 if (nonQuerySqlRequest.Parameters != null && nonQuerySqlRequest.Parameters.Length > 0)
                                 {
                                     if (dicSqlsWithParams.ContainsKey(nonQuerySqlRequest.ConnString))
@@ -245,14 +244,14 @@ namespace lorvovel.MobileServer.MySql
                                 else
                                 {
                                     // Example: texts a and b; on the same connection string become
-                                    // the script a;b;
+                                    // the list a; b;
                                     if (dicSqls.ContainsKey(nonQuerySqlRequest.ConnString))
                                     {
-                                        dicSqls[nonQuerySqlRequest.ConnString] += nonQuerySqlRequest.CommandText.EndsWith(";") ? nonQuerySqlRequest.CommandText : nonQuerySqlRequest.CommandText + ";";//确保sql语句以';'结束。避免在组合的时候语法错误
+                                        dicSqls[nonQuerySqlRequest.ConnString].Add(nonQuerySqlRequest.CommandText.EndsWith(";") ? nonQuerySqlRequest.CommandText : nonQuerySqlRequest.CommandText + ";");//确保sql语句以';'结束
                                     }
                                     else
                                     {
-                                        dicSqls.Add(nonQuerySqlRequest.ConnString, nonQuerySqlRequest.CommandText.EndsWith(";") ? nonQuerySqlRequest.CommandText : nonQuerySqlRequest.CommandText + ";");
+                                        dicSqls.Add(nonQuerySqlRequest.ConnString, new List<string> { nonQuerySqlRequest.CommandText.EndsWith(";") ? nonQuerySqlRequest.CommandText : nonQuerySqlRequest.CommandText + ";" });
                                     }
                                 }
                             }
@@ -318,20 +317,21 @@ namespace lorvovel.MobileServer.MySql
                     //分别执行所有sql语句
                     foreach (string connstring in dicSqls.Keys)
                     {
+                        // Same connection reuse as the other groups. Each statement runs as its
+                        // own command, so one that fails does not stop the ones after it.
                         using (MySqlConnection conn = new MySqlConnection(connstring))
                         {
-                            try
+                            foreach (string sql in dicSqls[connstring])
                             {
-                                // The whole joined script runs as one command, and its single
-                                // combined row count is discarded.
-                                MySqlExecutor.ExecuteNonQuery(conn, CommandType.Text, dicSqls[connstring]);
-                            }
-                            catch (Exception ex1)
-                            {
-                                // The log carries the full joined script for this connection, not
-                                // just the statement that failed.
-                                mlog.CatchException(string.Format("执行命令队列中的不带命令参数的sql语句时发生异常,connstring:{0},{1}", connstring, dicSqls[connstring])
-                                    , ex1);
+                                try
+                                {
+                                    MySqlExecutor.ExecuteNonQuery(conn, CommandType.Text, sql);
+                                }
+                                catch (Exception ex1)
+                                {
+                                    mlog.CatchException(string.Format("执行命令队列中的不带命令参数的sql语句时发生异常,connstring:{0},{1}", connstring, sql)
+                                        , ex1);
+                                }
                             }
 
                         }

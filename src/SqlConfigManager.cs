@@ -121,6 +121,9 @@ namespace lorvovel.MobileServer.MySql
                         return null;
                     }
 
+                    // Filled aside and then swapped in, as the watcher does, because readers on the
+                    // fast path take the cache without the lock.
+                    Dictionary<string, string> dic = new Dictionary<string, string>();
                     for (int i = 0; i < nodelist.Count; i++)
                     {
                         try
@@ -128,13 +131,13 @@ namespace lorvovel.MobileServer.MySql
                             XmlNode tmpnode = nodelist.Item(i);
                             if (tmpnode.Attributes["key"] != null && tmpnode.Attributes["value"] != null)
                             {
-                                if (sqlconfig.ContainsKey(tmpnode.Attributes["key"].Value))
+                                if (dic.ContainsKey(tmpnode.Attributes["key"].Value))
                                 {
-                                    sqlconfig[tmpnode.Attributes["key"].Value] = tmpnode.Attributes["value"].Value;
+                                    dic[tmpnode.Attributes["key"].Value] = tmpnode.Attributes["value"].Value;
                                 }
                                 else
                                 {
-                                    sqlconfig.Add(tmpnode.Attributes["key"].Value, tmpnode.Attributes["value"].Value);
+                                    dic.Add(tmpnode.Attributes["key"].Value, tmpnode.Attributes["value"].Value);
                                 }
                             }
                         }
@@ -143,6 +146,7 @@ namespace lorvovel.MobileServer.MySql
                             logwriter.Error(ex);
                         }
                     }
+                    sqlconfig = dic;
                     return sqlconfig;
                 }
             }

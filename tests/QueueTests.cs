@@ -26,6 +26,7 @@ namespace lorvovel.MobileServer.MySql.Tests
 
             MySqlExecutor.AsyncExecuteNonQuery(connString, CommandType.Text, "INSERT INTO queued () VALUES ()");
             MySqlExecutor.AsyncExecuteNonQuery(connString, CommandType.Text, "INSERT INTO missing_table (kind) VALUES (@kind)", Kind("broken"));
+            MySqlExecutor.AsyncExecuteNonQuery(connString, CommandType.Text, "INSERT INTO missing_table () VALUES ()");
             MySqlExecutor.AsyncExecuteNonQuery(connString, CommandType.Text, "INSERT INTO queued (kind) VALUES (@kind)", Kind("parameterised"));
             MySqlExecutor.AsyncExecuteNonQuery(connString, CommandType.StoredProcedure, "add_queued", new MySqlParameter("p_kind", MySqlDbType.VarChar) { Value = "procedure" });
             MySqlExecutor.AsyncExecuteNonQuery(connString, CommandType.Text, "INSERT INTO queued () VALUES ();");
@@ -34,7 +35,7 @@ namespace lorvovel.MobileServer.MySql.Tests
                 && appender.GetEvents().Any(e => e.RenderedMessage.Contains("missing_table"))));
             DataTable rows = MySqlExecutor.ExecuteDataset(connString, "SELECT kind FROM queued ORDER BY id").Tables[0];
             Assert.Equal(new object[] { "procedure", "parameterised", System.DBNull.Value, System.DBNull.Value }, rows.Rows.Cast<DataRow>().Select(r => r[0]).ToArray());
-            LoggingEvent error = appender.GetEvents().Single(e => e.RenderedMessage.Contains("missing_table"));
+            LoggingEvent error = appender.GetEvents().First(e => e.RenderedMessage.Contains("missing_table"));
             Assert.Equal(Level.Error, error.Level);
             Assert.Contains(connString, error.RenderedMessage);
         }
