@@ -468,9 +468,9 @@ namespace lorvovel.MobileServer.MySql
         /// <param name="connectionString">连接字符串</param> 
         /// <param name="commandType">语句或存储过程</param> 
         /// <param name="commandText">语句</param> 
-        /// <param name="commandcommandParms">执行参数</param> 
+        /// <param name="commandParms">执行参数</param> 
         /// <returns>结果影响的记录数</returns> 
-        public static int ExecuteNonQuery(string connectionString, CommandType commandType, string commandText, params MySqlParameter[] commandcommandParms)
+        public static int ExecuteNonQuery(string connectionString, CommandType commandType, string commandText, params MySqlParameter[] commandParms)
         {
             // Opens and disposes its own connection, so each call uses one connection and one
             // command with no transaction.
@@ -478,7 +478,7 @@ namespace lorvovel.MobileServer.MySql
             {
                 using (MySqlCommand cmd = new MySqlCommand())
                 {
-                    PrepareCommand(conn, null, cmd, commandType, commandText, commandcommandParms);
+                    PrepareCommand(conn, null, cmd, commandType, commandText, commandParms);
                     int val = cmd.ExecuteNonQuery();
                     if (cmd.Parameters != null)
                     {
@@ -498,15 +498,15 @@ namespace lorvovel.MobileServer.MySql
         /// <param name="conn">连接</param> 
         /// <param name="commandType">语句或存储过程</param> 
         /// <param name="commandText">语句</param> 
-        /// <param name="commandcommandParms">执行参数</param> 
+        /// <param name="commandParms">执行参数</param> 
         /// <returns>结果影响的记录数</returns> 
-        public static int ExecuteNonQuery(MySqlConnection conn, CommandType commandType, string commandText, params MySqlParameter[] commandcommandParms)
+        public static int ExecuteNonQuery(MySqlConnection conn, CommandType commandType, string commandText, params MySqlParameter[] commandParms)
         {
             // Opens the connection if needed but never closes it, so the caller owns it.
             // NonQuerySqlDequeueAction relies on this to run several requests on one connection.
             using (MySqlCommand cmd = new MySqlCommand())
             {
-                PrepareCommand(conn, null, cmd, commandType, commandText, commandcommandParms);
+                PrepareCommand(conn, null, cmd, commandType, commandText, commandParms);
                 int val = cmd.ExecuteNonQuery();
                 if (cmd.Parameters != null)
                 {
@@ -523,15 +523,15 @@ namespace lorvovel.MobileServer.MySql
         /// <param name="trans">SQL事务</param> 
         /// <param name="commandType">语句或存储过程</param> 
         /// <param name="commandText">语句</param> 
-        /// <param name="commandcommandParms">执行参数</param> 
+        /// <param name="commandParms">执行参数</param> 
         /// <returns>结果影响的记录数</returns> 
-        public static int ExecuteNonQuery(MySqlTransaction trans, CommandType commandType, string commandText, params MySqlParameter[] commandcommandParms)
+        public static int ExecuteNonQuery(MySqlTransaction trans, CommandType commandType, string commandText, params MySqlParameter[] commandParms)
         {
             using (MySqlCommand cmd = new MySqlCommand())
             {
                 // Runs on the transaction's connection and enlists the command in that
                 // transaction; committing or rolling back is left to the caller.
-                PrepareCommand(trans.Connection, trans, cmd, commandType, commandText, commandcommandParms);
+                PrepareCommand(trans.Connection, trans, cmd, commandType, commandText, commandParms);
                 int val = cmd.ExecuteNonQuery();
                 if (cmd.Parameters != null)
                 {
@@ -547,9 +547,9 @@ namespace lorvovel.MobileServer.MySql
         /// <param name="connectionString">连接字符串</param> 
         /// <param name="commandType">语句或存储过程</param> 
         /// <param name="commandText">语句</param> 
-        /// <param name="commandcommandParms">执行参数</param> 
+        /// <param name="commandParms">执行参数</param> 
         /// <returns>查询到的结果集中的第一行第一列</returns> 
-        public static object ExecuteScalar(string connectionString, CommandType commandType, string commandText, params MySqlParameter[] commandcommandParms)
+        public static object ExecuteScalar(string connectionString, CommandType commandType, string commandText, params MySqlParameter[] commandParms)
         {
             // ExecuteScalar gives the first column of the first row, or null when there are no
             // rows.
@@ -557,7 +557,7 @@ namespace lorvovel.MobileServer.MySql
             {
                 using (MySqlCommand cmd = new MySqlCommand())
                 {
-                    PrepareCommand(conn, null, cmd, commandType, commandText, commandcommandParms);
+                    PrepareCommand(conn, null, cmd, commandType, commandText, commandParms);
                     object objValue = cmd.ExecuteScalar();
                     if (cmd.Parameters != null)
                     {
@@ -575,9 +575,9 @@ namespace lorvovel.MobileServer.MySql
         /// <param name="connectionString">连接字符串</param> 
         /// <param name="commandType">语句或存储过程</param> 
         /// <param name="commandText">语句</param> 
-        /// <param name="commandcommandParms">执行参数</param> 
+        /// <param name="commandParms">执行参数</param> 
         /// <returns>结果集</returns> 
-        public static MySqlDataReader ExecuteReader(string connectionString, CommandType commandType, string commandText, params MySqlParameter[] commandcommandParms)
+        public static MySqlDataReader ExecuteReader(string connectionString, CommandType commandType, string commandText, params MySqlParameter[] commandParms)
         {
             // Not in a using block, because the connection must outlive this method while the
             // returned reader still reads from it.
@@ -586,7 +586,7 @@ namespace lorvovel.MobileServer.MySql
             {
                 using (MySqlCommand cmd = new MySqlCommand())
                 {
-                    PrepareCommand(conn, null, cmd, commandType, commandText, commandcommandParms);
+                    PrepareCommand(conn, null, cmd, commandType, commandText, commandParms);
                     // CloseConnection makes closing the reader close the connection, so the caller
                     // must close or dispose the reader to release the connection.
                     MySqlDataReader reader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
@@ -627,15 +627,15 @@ namespace lorvovel.MobileServer.MySql
         /// <param name="connectionString">连接字符串</param> 
         /// <param name="commandType">语句或存储过程</param> 
         /// <param name="commandText">语句</param> 
-        /// <param name="commandcommandParms">执行参数</param> 
+        /// <param name="commandParms">执行参数</param> 
         /// <returns>结果集</returns> 
-        public static DataSet ExecuteDataSet(string connectionString, CommandType commandType, string commandText, params MySqlParameter[] commandcommandParms)
+        public static DataSet ExecuteDataSet(string connectionString, CommandType commandType, string commandText, params MySqlParameter[] commandParms)
         {
             using (MySqlConnection conn = new MySqlConnection(connectionString))
             {
                 using (MySqlCommand cmd = new MySqlCommand())
                 {
-                    PrepareCommand(conn, null, cmd, commandType, commandText, commandcommandParms);
+                    PrepareCommand(conn, null, cmd, commandType, commandText, commandParms);
                     // The connection is already open from PrepareCommand. Fill therefore runs on
                     // it, adds one DataTable per result set and leaves it open, which is why Close
                     // follows.
@@ -659,9 +659,9 @@ namespace lorvovel.MobileServer.MySql
         /// <param name="commandType">语句或存储过程</param> 
         /// <param name="commandText">语句</param> 
         /// <param name="commandTimeout">超时时间</param> 
-        /// <param name="commandcommandParms">执行参数</param> 
+        /// <param name="commandParms">执行参数</param> 
         /// <returns>结果集</returns> 
-        public static DataSet ExecuteDataSet(string connectionString, CommandType commandType, string commandText, int commandTimeout, params MySqlParameter[] commandcommandParms)
+        public static DataSet ExecuteDataSet(string connectionString, CommandType commandType, string commandText, int commandTimeout, params MySqlParameter[] commandParms)
         {
             using (MySqlConnection conn = new MySqlConnection(connectionString))
             {
@@ -669,7 +669,7 @@ namespace lorvovel.MobileServer.MySql
                 {
                     // Same as the overload above, with commandTimeout, in seconds, set on the
                     // command.
-                    PrepareCommand(conn, null, cmd, commandType, commandText, commandTimeout, commandcommandParms);
+                    PrepareCommand(conn, null, cmd, commandType, commandText, commandTimeout, commandParms);
                     MySqlDataAdapter da = new MySqlDataAdapter(cmd);
                     DataSet ds = new DataSet();
                     da.Fill(ds);
