@@ -33,7 +33,7 @@ namespace lorvovel.MobileServer.MySql
         /// NonQuerySqlDequeueAction catches and logs its own exceptions. Callers who queue work
         /// therefore never see a row count or an SQL error.
         /// </summary>
-        private static LazyQueue<NonQuerySqlRequest> _queueNonQuerySql = new LazyQueue<NonQuerySqlRequest>("MySqlExecutor.NonQuerySqlQueue", 20, 1000, new Action<NonQuerySqlRequest[]>(NonQuerySqlDequeueAction));
+        private static LazyQueue<NonQuerySqlRequest> _queueNonQuerySql = new LazyQueue<NonQuerySqlRequest>("MySqlExecutor.NonQuerySqlQueue", 20, 1000, NonQuerySqlDequeueAction);
 
 
 

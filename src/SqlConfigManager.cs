@@ -36,7 +36,7 @@ namespace lorvovel.MobileServer.MySql
                 watcher = new FileSystemWatcher(datasavepath,"*.xml");
                 watcher.IncludeSubdirectories = false;
                 watcher.NotifyFilter = NotifyFilters.LastWrite;
-                watcher.Changed += new FileSystemEventHandler(watcher_Changed);
+                watcher.Changed += watcher_Changed;
 
                 watcher.EnableRaisingEvents = true;
             }
@@ -45,7 +45,7 @@ namespace lorvovel.MobileServer.MySql
         static void watcher_Changed(object sender, FileSystemEventArgs e)
         {
             // Ignores events raised by any other watcher.
-            if (!watcher.Equals(sender as FileSystemWatcher))
+            if (!watcher.Equals(sender))
             {
                 return;
             }
